@@ -1,0 +1,8 @@
+namespace RUCS2017DatasourceBullhorn
+{
+    public class TBullhornDatasourceSettings
+    {
+        public string AccessToken { get; set; }
+        public string RefreshToken { get; set; }
+    }
+}
