@@ -4,5 +4,7 @@ namespace RUCS2017DatasourceBullhorn
     {
         public string AccessToken { get; set; }
         public string RefreshToken { get; set; }
+        public string AuthUrl { get; set; }
+        public string LoginUrl { get; set; }
     }
 }

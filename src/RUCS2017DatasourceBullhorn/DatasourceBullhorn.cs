@@ -429,7 +429,7 @@ namespace RUCS2017DatasourceBullhorn
                 }
             }
 
-            HttpWebRequest webrequest = (HttpWebRequest)WebRequest.Create(@"https://auth.bullhornstaffing.com/oauth/token?grant_type=refresh_token&refresh_token=" + storedRefresh + "&client_id=YOUR_CLIENT_ID&client_secret=YOUR_CLIENT_SECRET");
+            HttpWebRequest webrequest = (HttpWebRequest)WebRequest.Create((string.IsNullOrEmpty(mSettings.AuthUrl) ? cAuthUrl : mSettings.AuthUrl) + @"/oauth/token?grant_type=refresh_token&refresh_token=" + storedRefresh + "&client_id=YOUR_CLIENT_ID&client_secret=YOUR_CLIENT_SECRET");
             webrequest.Accept = "application/json";
             webrequest.ContentType = "application/json";
             webrequest.Method = "POST";
@@ -529,7 +529,7 @@ namespace RUCS2017DatasourceBullhorn
         }
         protected void Login(int aRetries = 0)
         {
-            HttpWebRequest webrequest = (HttpWebRequest)WebRequest.Create(cLoginUrl + @"/rest-services/login?version=2.0&access_token=" + mAccessToken);
+            HttpWebRequest webrequest = (HttpWebRequest)WebRequest.Create((string.IsNullOrEmpty(mSettings.LoginUrl) ? cLoginUrl : mSettings.LoginUrl) + @"/rest-services/login?version=2.0&access_token=" + mAccessToken);
             webrequest.Accept = "application/json";
             webrequest.ContentType = "application/json";
             webrequest.Method = "POST";
