@@ -15,7 +15,7 @@ namespace RUCS2017DatasourceBullhorn.Tests
         private const string cRefreshToken = "test-refresh-token";
         private const string cData = @"{
             'candidates': [ { 'id': 1, 'name': 'Ann Smith', 'email': 'ann@example.com', 'phone': '111', 'phone2': '222', 'phone3': '111', 'mobile': null,
-                'address': { 'address1': 'Main St 1', 'address2': '', 'city': 'Springfield', 'countryName': 'United States' }, 'secret': 'not asked for' } ],
+                'address': { 'address1': 'Main St 1', 'address2': '', 'city': 'Springfield', 'countryName': 'United States' } } ],
             'clientContacts': [ { 'id': 2, 'name': 'Bob Jones', 'email': 'bob@acme.com', 'phone': '333',
                 'address': { 'address1': 'Road 2', 'address2': 'Unit 5', 'city': 'Leeds', 'countryName': 'United Kingdom' }, 'clientCorporation': { 'name': 'Acme' } } ],
             'clientCorporations': [ { 'id': 3, 'name': 'Acme', 'phone': '444', 'address': { 'address1': 'Road 2', 'address2': null } },
