@@ -142,7 +142,8 @@ namespace RUCS2017DatasourceBullhorn.Tests
         public void QueryReauthorizesOnceWhenSessionEnds()
         {
             var server = StartServer(cData);
-            var datasource = CreateDatasource();
+            var integrationGuid = Guid.NewGuid().ToString();
+            var datasource = CreateDatasource(integrationGuid);
             datasource.Initialize(Settings(server), true);
             var rows = new List<string[]>();
             Assert.True(datasource.GetNextRows(1, rows));
@@ -152,6 +153,9 @@ namespace RUCS2017DatasourceBullhorn.Tests
             Assert.Equal(cRows, rows.Select(r => string.Join("\t", r)).Concat(ReadRows(datasource)));
             Assert.Contains(mLog, m => m.Contains("Reauthorizing and continuing"));
             Assert.False(datasource.Failed);
+
+            // The next run with the same settings still logs in with the stored token.
+            CreateDatasource(integrationGuid).Initialize(Settings(server), true);
         }
 
         [Fact]

@@ -443,7 +443,8 @@ namespace RUCS2017DatasourceBullhorn
                     {
                         mAccessToken = resp.access_token;
                         RegistryWriteRefreshToken(resp.refresh_token);
-                        RegistryWriteInitialRefreshToken(aRefreshToken);
+                        if (!string.IsNullOrEmpty(aRefreshToken))
+                            RegistryWriteInitialRefreshToken(aRefreshToken);
                     }
                 }
             }
