@@ -145,11 +145,11 @@ namespace RUCS2017DatasourceBullhorn
                     mCandidatesIndex += count;
                 }
             }
-            catch (WebException one)
+            catch (WebException aError)
             {
-                if (one.Status == WebExceptionStatus.ProtocolError)
+                if (aError.Status == WebExceptionStatus.ProtocolError)
                 {
-                    var response = one.Response as HttpWebResponse;
+                    var response = aError.Response as HttpWebResponse;
                     if (response != null)
                     {
                         switch (response.StatusCode)
@@ -235,11 +235,11 @@ namespace RUCS2017DatasourceBullhorn
                     mClientContactsIndex += count;
                 }
             }
-            catch (WebException one)
+            catch (WebException aError)
             {
-                if (one.Status == WebExceptionStatus.ProtocolError)
+                if (aError.Status == WebExceptionStatus.ProtocolError)
                 {
-                    var response = one.Response as HttpWebResponse;
+                    var response = aError.Response as HttpWebResponse;
                     if (response != null)
                     {
                         string s = "";
@@ -259,37 +259,37 @@ namespace RUCS2017DatasourceBullhorn
                                 }
                                 else
                                 {
-                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientContacts() raised webexception[ " + response.StatusCode + ":" + one.Message + "]" + s + ".");
+                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientContacts() raised webexception[ " + response.StatusCode + ":" + aError.Message + "]" + s + ".");
                                     throw;
                                 }
                                 break;
                             case HttpStatusCode.InternalServerError:
                                 if (aRetries == 0)
                                 {
-                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientContacts() raised webexception [" + response.StatusCode + ":" + one.Message + "]" + s + ". InternalServerError could mean a temporary server- or connectionside issue. Retrying in 1 minute");
+                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientContacts() raised webexception [" + response.StatusCode + ":" + aError.Message + "]" + s + ". InternalServerError could mean a temporary server- or connectionside issue. Retrying in 1 minute");
                                     System.Threading.Thread.Sleep(60000);
                                     AddDatasourceRowsClientContacts(aList, 1);
                                 }
                                 else
                                 {
-                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientContacts() raised webexception[ " + response.StatusCode + ":" + one.Message + "]" + s + ".");
+                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientContacts() raised webexception[ " + response.StatusCode + ":" + aError.Message + "]" + s + ".");
                                     throw;
                                 }
                                 break;
                             default:
-                                FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientContacts() raised webexception[ " + response.StatusCode + ":" + one.Message + "]" + s + ".");
+                                FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientContacts() raised webexception[ " + response.StatusCode + ":" + aError.Message + "]" + s + ".");
                                 throw;
                         }
                     }
                     else
                     {
-                        FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientContacts() raised webexception: " + one.Message);
+                        FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientContacts() raised webexception: " + aError.Message);
                         throw;
                     }
                 }
                 else
                 {
-                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientContacts() raised webexception: " + one.Message);
+                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientContacts() raised webexception: " + aError.Message);
                     throw;
                 }
             }
@@ -336,11 +336,11 @@ namespace RUCS2017DatasourceBullhorn
                     mClientCorporationsIndex += count;
                 }
             }
-            catch (WebException one)
+            catch (WebException aError)
             {
-                if (one.Status == WebExceptionStatus.ProtocolError)
+                if (aError.Status == WebExceptionStatus.ProtocolError)
                 {
-                    var response = one.Response as HttpWebResponse;
+                    var response = aError.Response as HttpWebResponse;
                     if (response != null)
                     {
                         string s = "";
@@ -360,37 +360,37 @@ namespace RUCS2017DatasourceBullhorn
                                 }
                                 else
                                 {
-                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientCorporations() raised webexception[ " + response.StatusCode + ":" + one.Message + "]" + s + ".");
+                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientCorporations() raised webexception[ " + response.StatusCode + ":" + aError.Message + "]" + s + ".");
                                     throw;
                                 }
                                 break;
                             case HttpStatusCode.InternalServerError:
                                 if (aRetries == 0)
                                 {
-                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientCorporations() raised webexception [" + response.StatusCode + ":" + one.Message + "]" + s + ". InternalServerError could mean a temporary server- or connectionside issue. Retrying in 1 minute");
+                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientCorporations() raised webexception [" + response.StatusCode + ":" + aError.Message + "]" + s + ". InternalServerError could mean a temporary server- or connectionside issue. Retrying in 1 minute");
                                     System.Threading.Thread.Sleep(60000);
                                     AddDatasourceRowsClientCorporations(aList, 1);
                                 }
                                 else
                                 {
-                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientCorporations() raised webexception[ " + response.StatusCode + ":" + one.Message + "]" + s + ".");
+                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientCorporations() raised webexception[ " + response.StatusCode + ":" + aError.Message + "]" + s + ".");
                                     throw;
                                 }
                                 break;
                             default:
-                                FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientCorporations() raised webexception[ " + response.StatusCode + ":" + one.Message + "]" + s + ".");
+                                FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientCorporations() raised webexception[ " + response.StatusCode + ":" + aError.Message + "]" + s + ".");
                                 throw;
                         }
                     }
                     else
                     {
-                        FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientCorporations() raised webexception: " + one.Message);
+                        FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientCorporations() raised webexception: " + aError.Message);
                         throw;
                     }
                 }
                 else
                 {
-                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientCorporations() raised webexception: " + one.Message);
+                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn ClientCorporations() raised webexception: " + aError.Message);
                     throw;
                 }
             }
@@ -448,11 +448,11 @@ namespace RUCS2017DatasourceBullhorn
                     }
                 }
             }
-            catch (WebException one)
+            catch (WebException aError)
             {
-                if (one.Status == WebExceptionStatus.ProtocolError)
+                if (aError.Status == WebExceptionStatus.ProtocolError)
                 {
-                    var response = one.Response as HttpWebResponse;
+                    var response = aError.Response as HttpWebResponse;
                     if (response != null)
                     {
                         string s = "";
@@ -465,30 +465,30 @@ namespace RUCS2017DatasourceBullhorn
                             case HttpStatusCode.InternalServerError:
                                 if (aRetries == 0)
                                 {
-                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn GetAccessTokenFromRefreshToken() raised webexception [" + response.StatusCode + ":" + one.Message + "]" + s + ". InternalServerError could mean a temporary server- or connectionside issue. Retrying in 1 minute");
+                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn GetAccessTokenFromRefreshToken() raised webexception [" + response.StatusCode + ":" + aError.Message + "]" + s + ". InternalServerError could mean a temporary server- or connectionside issue. Retrying in 1 minute");
                                     System.Threading.Thread.Sleep(60000);
                                     GetAccessTokenFromRefreshToken(aRefreshToken, 1);
                                 }
                                 else
                                 {
-                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn GetAccessTokenFromRefreshToken() raised webexception[ " + response.StatusCode + ":" + one.Message + "]" + s + ".");
+                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn GetAccessTokenFromRefreshToken() raised webexception[ " + response.StatusCode + ":" + aError.Message + "]" + s + ".");
                                     throw;
                                 }
                                 break;
                             default:
-                                FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn GetAccessTokenFromRefreshToken() raised webexception[ " + response.StatusCode + ":" + one.Message + "]" + s + ".");
+                                FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn GetAccessTokenFromRefreshToken() raised webexception[ " + response.StatusCode + ":" + aError.Message + "]" + s + ".");
                                 throw;
                         }
                     }
                     else
                     {
-                        FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn GetAccessTokenFromRefreshToken() raised webexception: " + one.Message);
+                        FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn GetAccessTokenFromRefreshToken() raised webexception: " + aError.Message);
                         throw;
                     }
                 }
                 else
                 {
-                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn GetAccessTokenFromRefreshToken() raised webexception: " + one.Message);
+                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn GetAccessTokenFromRefreshToken() raised webexception: " + aError.Message);
                     throw;
                 }
             }
@@ -570,11 +570,11 @@ namespace RUCS2017DatasourceBullhorn
                     }
                 }
             }
-            catch (WebException one)
+            catch (WebException aError)
             {
-                if (one.Status == WebExceptionStatus.ProtocolError)
+                if (aError.Status == WebExceptionStatus.ProtocolError)
                 {
-                    var response = one.Response as HttpWebResponse;
+                    var response = aError.Response as HttpWebResponse;
                     if (response != null)
                     {
                         string s = "";
@@ -587,30 +587,30 @@ namespace RUCS2017DatasourceBullhorn
                             case HttpStatusCode.InternalServerError:
                                 if (aRetries == 0)
                                 {
-                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn Login() raised webexception [" + response.StatusCode + ":" + one.Message + "]" + s + ". InternalServerError could mean a temporary server- or connectionside issue. Retrying in 1 minute");
+                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn Login() raised webexception [" + response.StatusCode + ":" + aError.Message + "]" + s + ". InternalServerError could mean a temporary server- or connectionside issue. Retrying in 1 minute");
                                     System.Threading.Thread.Sleep(60000);
                                     Login(1);
                                 }
                                 else
                                 {
-                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn Login() raised webexception[ " + response.StatusCode + ":" + one.Message + "]" + s + ".");
+                                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn Login() raised webexception[ " + response.StatusCode + ":" + aError.Message + "]" + s + ".");
                                     throw;
                                 }
                                 break;
                             default:
-                                FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn Login() raised webexception[ " + response.StatusCode + ":" + one.Message + "]" + s + ".");
+                                FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn Login() raised webexception[ " + response.StatusCode + ":" + aError.Message + "]" + s + ".");
                                 throw;
                         }
                     }
                     else
                     {
-                        FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn Login() raised webexception: " + one.Message);
+                        FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn Login() raised webexception: " + aError.Message);
                         throw;
                     }
                 }
                 else
                 {
-                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn Login() raised webexception: " + one.Message);
+                    FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Info, "Bullhorn Login() raised webexception: " + aError.Message);
                     throw;
                 }
             }
