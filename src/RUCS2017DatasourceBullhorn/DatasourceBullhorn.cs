@@ -106,9 +106,8 @@ namespace RUCS2017DatasourceBullhorn
                     var data = (JArray)items["data"];
                     var count = data.Count;
                     mCandidatesDone = (count < 500);
-                    foreach (var node in data)
+                    foreach (JObject jObject in data)
                     {
-                        JObject jObject = (JObject)node;
                         HashSet<string> numbers = new HashSet<string>();
                         numbers.Add((string)jObject["phone"]);
                         numbers.Add((string)jObject["phone2"]);
@@ -438,7 +437,7 @@ namespace RUCS2017DatasourceBullhorn
             {
                 using (StreamReader reader = new StreamReader(webrequest.GetResponse().GetResponseStream()))
                 {
-                    TBullAccessTokenResponse resp = (TBullAccessTokenResponse)JsonConvert.DeserializeObject<TBullAccessTokenResponse>(reader.ReadToEnd());
+                    TBullAccessTokenResponse resp = JsonConvert.DeserializeObject<TBullAccessTokenResponse>(reader.ReadToEnd());
                     if (resp != null)
                     {
                         mAccessToken = resp.access_token;
