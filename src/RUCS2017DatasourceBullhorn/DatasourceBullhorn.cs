@@ -619,9 +619,9 @@ namespace RUCS2017DatasourceBullhorn
             try
             {
                 FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Trace, "Reading bullhorn refreshtoken");
-                string b64password = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(cRegistryBase).GetValue(IntegrationGuid + " InitialRefreshToken").ToString();
-                byte[] encPassword = Convert.FromBase64String(b64password);
-                byte[] data = ProtectedData.Unprotect(encPassword, cRegistryExtraPass, DataProtectionScope.LocalMachine);
+                string b64Data = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(cRegistryBase).GetValue(IntegrationGuid + " InitialRefreshToken").ToString();
+                byte[] encData = Convert.FromBase64String(b64Data);
+                byte[] data = ProtectedData.Unprotect(encData, cRegistryExtraPass, DataProtectionScope.LocalMachine);
                 return System.Text.Encoding.Unicode.GetString(data);
             }
             catch (Exception aError)
@@ -635,9 +635,9 @@ namespace RUCS2017DatasourceBullhorn
             try
             {
                 FireLogEvent(BravaLor.Datasource2.TDatasourceLogLevelEnum.Trace, "Reading bullhorn refreshtoken");
-                string b64password = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(cRegistryBase).GetValue(IntegrationGuid).ToString();
-                byte[] encPassword = Convert.FromBase64String(b64password);
-                byte[] data = ProtectedData.Unprotect(encPassword, cRegistryExtraPass, DataProtectionScope.LocalMachine);
+                string b64Data = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(cRegistryBase).GetValue(IntegrationGuid).ToString();
+                byte[] encData = Convert.FromBase64String(b64Data);
+                byte[] data = ProtectedData.Unprotect(encData, cRegistryExtraPass, DataProtectionScope.LocalMachine);
                 return System.Text.Encoding.Unicode.GetString(data);
             }
             catch (Exception aError)
