@@ -86,7 +86,7 @@ namespace RUCS2017DatasourceBullhorn
                 return false;
             }
             aIndex = mCandidatesIndex + mClientContactsIndex + mClientCorporationsIndex;
-            if (mClientContactsDone && mClientContactsDone)
+            if (mCandidatesDone && mClientContactsDone)
                 return !mClientCorporationsDone;
             return true;
         }
